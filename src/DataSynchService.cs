@@ -47,6 +47,7 @@ namespace CLUBSCHEDULER.DataSynchService
                 // would leave the service stuck in the start-pending state.
                 ThreadStart objThreadStart = new ThreadStart(this.doProcess);
                 Thread RTCThrd = new Thread(objThreadStart);
+                RTCThrd.IsBackground = true;
                 RTCThrd.Start();
             }
             catch (Exception ex)
@@ -88,7 +89,7 @@ namespace CLUBSCHEDULER.DataSynchService
                     try
                     {
                         FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "POS Data Synch Start", false, "", "");
-                        FobjCore.SynchPOSData(FsConfigPath, FsWSApplicationKey, FsWSDiscountTemplateSourceID);
+                        FobjCore.SynchPOSData(FsConfigPath, FsWSApplicationKey, FsWSDiscountTemplateSourceID, FsWSToucheServiceURL);
                     }
                     catch (Exception ex)
                     {
