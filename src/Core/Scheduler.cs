@@ -68,9 +68,9 @@ namespace CLUBSCHEDULER.Core
             using (NpgsqlConnection objConnection = new NpgsqlConnection(sConnectionString))
             using (WebClient objClient = new WebClient())
             {
+                objConnection.Open();
                 DataTable objMembers = new DataTable();
                 new NpgsqlDataAdapter("SELECT member_id, member_name FROM members WHERE pos_account_id IS NULL ORDER BY member_id", objConnection).Fill(objMembers);
-                objConnection.Open();
                 foreach (DataRow objMember in objMembers.Rows)
                 {
                     XElement objAccount = new XElement("Account",
