@@ -95,9 +95,6 @@ namespace CLUBSCHEDULER.DataSynchService
                     {
                         FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "Synch POS Data - Error: " + ex.Message, true, "", "");
                         EventLog.WriteEntry("WebClub++ Data Synch Services", ex.Message, EventLogEntryType.Warning);
-                        // After a failed sync this waits a full interval, then the sleep below
-                        // waits another, so the gap doubles.
-                        Thread.Sleep(FiFrequency * 60 * 1000);
                     }
 
                     FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "POS Data Synch break for " + FiFrequency.ToString() + " minutes", false, "", "");
