@@ -82,7 +82,7 @@ namespace CLUBSCHEDULER.DataSynchService
                         FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "Scheduler Settings - Error: " + ex.Message, true, "", "");
                         EventLog.WriteEntry("WebClub ++ Data Synch Services", ex.Message, EventLogEntryType.Warning);
                         // This pause treats the interval as seconds, unlike the minute-based
-                        // sleeps below.
+                        // sleep below.
                         Thread.Sleep(FiFrequency * 1000);
                     }
 
