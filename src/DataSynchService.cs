@@ -19,8 +19,7 @@ namespace CLUBSCHEDULER.DataSynchService
         /// 1000 ms, five hours. Replaced each cycle when the stored settings load.
         /// </summary>
         private static int FiFrequency = 300;
-        //Connection string path
-        private static string FsConfigPath = ConfigurationManager.AppSettings["ConnectionString"];
+        private static string FsConnectionString = ConfigurationManager.AppSettings["ConnectionString"];
         private static string FsWSToucheServiceURL = ConfigurationManager.AppSettings["WSToucheServiceURL"];
         private static string FsWSDiscountTemplateSourceID = ConfigurationManager.AppSettings["WSDiscountTemplateSourceID"];
         private static string FsWSApplicationKey = ConfigurationManager.AppSettings["WSApplicationKey"];
@@ -41,7 +40,7 @@ namespace CLUBSCHEDULER.DataSynchService
             Core.Scheduler objCore = new Core.Scheduler();
             try
             {
-                objCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "Starting Service. ", true, "", "");
+                objCore.doLog(FsConnectionString, (int)LogType.WINDOWS, "Starting Service. ", true, "", "");
 
                 // The loop never returns, so it must run off the service thread; blocking OnStart
                 // would leave the service stuck in the start-pending state.
@@ -52,7 +51,7 @@ namespace CLUBSCHEDULER.DataSynchService
             }
             catch (Exception ex)
             {
-                objCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "Error Starting Service. " + ex.Message, true, "", "");
+                objCore.doLog(FsConnectionString, (int)LogType.WINDOWS, "Error Starting Service. " + ex.Message, true, "", "");
                 EventLog.WriteEntry("Web Club++ Data Synch Service", "Error Starting Service. " + ex.Message, EventLogEntryType.Error);
             }
         }
@@ -64,7 +63,7 @@ namespace CLUBSCHEDULER.DataSynchService
 
             try
             {
-                FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "Service Started Successfully...", false, "", "");
+                FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, "Service Started Successfully...", false, "", "");
 
                 while (true)
                 {
@@ -72,14 +71,14 @@ namespace CLUBSCHEDULER.DataSynchService
                     {
                         // On a failed read the out text is logged and the previous interval is
                         // kept.
-                        if (FobjCore.FetchServiceFrequency(FsConfigPath, ref FsSettingXml))
+                        if (FobjCore.FetchServiceFrequency(FsConnectionString, ref FsSettingXml))
                             FiFrequency = FobjCore.DATA_SYNC_FREQUENCY;
                         else
-                            FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, FsSettingXml, false, "", "");
+                            FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, FsSettingXml, false, "", "");
                     }
                     catch (Exception ex)
                     {
-                        FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "Scheduler Settings - Error: " + ex.Message, true, "", "");
+                        FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, "Scheduler Settings - Error: " + ex.Message, true, "", "");
                         EventLog.WriteEntry("WebClub ++ Data Synch Services", ex.Message, EventLogEntryType.Warning);
                         // This pause treats the interval as seconds, unlike the minute-based
                         // sleep below.
@@ -88,16 +87,16 @@ namespace CLUBSCHEDULER.DataSynchService
 
                     try
                     {
-                        FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "POS Data Synch Start", false, "", "");
-                        FobjCore.SynchPOSData(FsConfigPath, FsWSApplicationKey, FsWSDiscountTemplateSourceID, FsWSToucheServiceURL);
+                        FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, "POS Data Synch Start", false, "", "");
+                        FobjCore.SynchPOSData(FsConnectionString, FsWSApplicationKey, FsWSDiscountTemplateSourceID, FsWSToucheServiceURL);
                     }
                     catch (Exception ex)
                     {
-                        FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "Synch POS Data - Error: " + ex.Message, true, "", "");
+                        FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, "Synch POS Data - Error: " + ex.Message, true, "", "");
                         EventLog.WriteEntry("WebClub++ Data Synch Services", ex.Message, EventLogEntryType.Warning);
                     }
 
-                    FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, "POS Data Synch break for " + FiFrequency.ToString() + " minutes", false, "", "");
+                    FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, "POS Data Synch break for " + FiFrequency.ToString() + " minutes", false, "", "");
                     Thread.Sleep(FiFrequency * 60 * 1000);
                 }
             }
@@ -105,7 +104,7 @@ namespace CLUBSCHEDULER.DataSynchService
             {
                 // Reached only if logging inside an inner catch throws; the loop then ends for
                 // good.
-                FobjCore.doLog(FsConfigPath, (int)LogType.WINDOWS, ex.Message, true, "", "");
+                FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, ex.Message, true, "", "");
             }
             finally
             {
@@ -118,7 +117,7 @@ namespace CLUBSCHEDULER.DataSynchService
             // Falls back to a new Scheduler when the worker thread has not set FobjCore or has
             // already cleared it.
             Core.Scheduler objCore = FobjCore ?? new Core.Scheduler();
-            objCore.doLog(FsConfigPath, (int)LogType.DATABASE, "Service stopped successfully...", false, "", "");
+            objCore.doLog(FsConnectionString, (int)LogType.DATABASE, "Service stopped successfully...", false, "", "");
 
             base.OnStop();
         }
