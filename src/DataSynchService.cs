@@ -59,7 +59,7 @@ namespace CLUBSCHEDULER.DataSynchService
         private void doProcess()
         {
             this.FobjCore = new Core.Scheduler();
-            string FsSettingXml = string.Empty;
+            string sSettingXml = string.Empty;
 
             try
             {
@@ -71,10 +71,10 @@ namespace CLUBSCHEDULER.DataSynchService
                     {
                         // On a failed read the out text is logged and the previous interval is
                         // kept.
-                        if (FobjCore.FetchServiceFrequency(FsConnectionString, ref FsSettingXml))
+                        if (FobjCore.FetchServiceFrequency(FsConnectionString, ref sSettingXml))
                             FiFrequency = FobjCore.DATA_SYNC_FREQUENCY;
                         else
-                            FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, FsSettingXml, false, "", "");
+                            FobjCore.doLog(FsConnectionString, (int)LogType.WINDOWS, sSettingXml, false, "", "");
                     }
                     catch (Exception ex)
                     {
