@@ -45,9 +45,9 @@ namespace CLUBSCHEDULER.DataSynchService
                 // The loop never returns, so it must run off the service thread; blocking OnStart
                 // would leave the service stuck in the start-pending state.
                 ThreadStart objThreadStart = new ThreadStart(this.doProcess);
-                Thread RTCThrd = new Thread(objThreadStart);
-                RTCThrd.IsBackground = true;
-                RTCThrd.Start();
+                Thread objThread = new Thread(objThreadStart);
+                objThread.IsBackground = true;
+                objThread.Start();
             }
             catch (Exception ex)
             {
